@@ -14,10 +14,10 @@ namespace UpSelf
         /// </summary>
         private static string ResolveUnder(string baseDir, string relative)
         {
-            string root = Path.GetFullPath(baseDir).TrimEnd('\\');
+            string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar);
             string full = Path.GetFullPath(baseDir + "\\" + relative);
-            if (!string.Equals(full.TrimEnd('\\'), root, StringComparison.OrdinalIgnoreCase)
-                && !full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(full.TrimEnd(Path.DirectorySeparatorChar), root, StringComparison.OrdinalIgnoreCase)
+                && !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Path outside of target folder: " + relative);
             }
