@@ -36,7 +36,8 @@ namespace UpSelf.Tests
             Directory.Delete(root, true);
         }
 
-        // Writes the list unless entries is null, runs UpSelf and presses Return on any message box.
+        // Writes the list unless entries is null, runs UpSelf, presses Return on any message box and
+        // checks that temp and temprar are gone, as they must be on every path.
         void Run(string entries)
         {
             if (entries != null)
