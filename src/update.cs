@@ -69,15 +69,10 @@ namespace UpSelf
                             Directory.CreateDirectory(destinationPath);
                         }
 
-                        // File.Copy without overwrite fails if the target exists, so the old file
-                        // is removed first.
-                        if (File.Exists(destinationFile))
-                        {
-                            File.Delete(destinationFile);
-                        }
                         // TempName is checked to resolve inside upPath\temp, so a package entry
-                        // cannot copy from elsewhere.
-                        File.Copy(ResolveUnder(upPath + "\\temp", xmlNodeItem.Attributes["TempName"].Value), destinationFile);
+                        // cannot copy from elsewhere. The old file is overwritten, not deleted
+                        // first, so a source that fails to resolve or open leaves it in place.
+                        File.Copy(ResolveUnder(upPath + "\\temp", xmlNodeItem.Attributes["TempName"].Value), destinationFile, true);
 
                         XmlElement xmleUpdateFile = xmlDoc_Self.CreateElement("UpdateFile");
                         xmleUpdateFile.SetAttribute("FileName", xmlNodeItem.Attributes["FileName"].Value);

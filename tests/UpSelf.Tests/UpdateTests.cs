@@ -87,11 +87,13 @@ namespace UpSelf.Tests
             Assert.Equal("/u", File.ReadAllText(log).Trim());
         }
 
-        // Without the checks the first copies a.bin to <root>\outside, the second list.xml into app.
+        // Without the checks the first copies a.bin to <root>\outside, the second list.xml over
+        // upgrade.exe; the second and third, a source out of temp or missing, must leave it in place.
         [Theory]
         [InlineData("<File FileName='x.txt' FilePath='..\\outside' TempName='a.bin'/>")]
-        [InlineData("<File FileName='x.txt' FilePath='' TempName='..\\list.xml'/>")]
-        public void RefusesPathsOutOfTheirFolder(string entry)
+        [InlineData("<File FileName='upgrade.exe' FilePath='' TempName='..\\list.xml'/>")]
+        [InlineData("<File FileName='upgrade.exe' FilePath='' TempName='none.bin'/>")]
+        public void RefusesBadEntries(string entry)
         {
             Run(entry);
             AssertProgramUntouched();
